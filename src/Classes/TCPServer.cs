@@ -324,7 +324,7 @@ namespace CyleLio.Classes
             MainThread = new Thread(new ParameterizedThreadStart(WorkerThread));
             MainThread.Start(this);            
 
-            return false;
+            return true;
         }
 
         public Boolean Stop()
