@@ -6,7 +6,7 @@ namespace CyleLio.Classes
     public class AtlantisAPI
     {
         private const string APIKey = "YOUR_API_KEY";
-        private const string Host = "https://portal.example";
+        public static string Host { get; set; } = "https://portal.example";
 
         /// <summary>
         /// The name is escaped before it goes into the query string; the raw response text is
