@@ -50,6 +50,7 @@ namespace CyleLio.Tests
             Assert.True(Ims.Login("admin", "admin1234"));
             var ex = Assert.Throws<WNException>(() => Ims.Login("admin", "admin12345"));
             Assert.Equal(401, ex.ErrorCode);
+            Assert.Equal("Wrong ID or password", ex.ErrorMessage);
         }
 
         [Fact]
@@ -154,7 +155,7 @@ namespace CyleLio.Tests
 
             JsonValue list = Ims.GetHistoryByStudentID(1003);
             Assert.Equal(2, list.Count);
-            Assert.Equal(new[] { 1, 0 }, new[] { (int)list[0]["is_enter"], (int)list[1]["is_enter"] });
+            Assert.Equal(new[] { 1, 0 }, new[] { int.Parse((string)list[0]["is_enter"]), int.Parse((string)list[1]["is_enter"]) });
             Assert.True((int)list[0]["id"] < (int)list[1]["id"]);
             Assert.Equal(1003, (int)list[1]["student_id"]);
             Assert.Equal("박지훈", (string)list[1]["student_name"]);
