@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using CyleLio.Classes;
 using Xunit;
 
@@ -104,7 +105,7 @@ namespace CyleLio.Tests
         }
 
         [Fact]
-        public void J6_NameSearchListsMatchesWhoseImageDownloads()
+        public async Task J6_NameSearchListsMatchesWhoseImageDownloads()
         {
             JsonValue list = JsonValue.Parse(AtlantisAPI.SearchStudent("김"))["result"];
             Assert.Equal(2, list.Count);
@@ -113,7 +114,7 @@ namespace CyleLio.Tests
             Assert.Equal("한빛고", (string)list[0]["school_short_name"]);
             Assert.Equal(1, int.Parse((string)list[0]["level"]));
 
-            byte[] image = new System.Net.Http.HttpClient().GetByteArrayAsync(AtlantisAPI.GetImageUrl((int)list[0]["id"])).Result;
+            byte[] image = await new System.Net.Http.HttpClient().GetByteArrayAsync(AtlantisAPI.GetImageUrl((int)list[0]["id"]));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, image.Take(4));
         }
 
