@@ -158,7 +158,9 @@ namespace CyleLio.Tests
                 // so a good frame after them parses.
                 var crc = Frame(0x01, "1000000006");
                 crc[17]++;
-                var stx = Frame(0x01, "1000000007");
+                // Six bytes, the least Parse reads: all of them are in the buffer when it is dropped,
+                // however the port splits them.
+                var stx = Frame(0x01, "1000000007").Take(6).ToArray();
                 stx[0] = 0x55;
                 foreach (var bad in new[] { crc, stx })
                 {
