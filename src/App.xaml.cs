@@ -24,9 +24,11 @@ namespace CyleLio
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key);
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key);
+                }
             }
             catch { return ""; }
         }
@@ -37,7 +39,7 @@ namespace CyleLio
             String value = HKLM_GetString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentVersion");
             try
             {
-                return double.Parse(value);
+                return double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception excep)
             {

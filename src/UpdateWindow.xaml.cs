@@ -46,7 +46,7 @@ namespace CyleLio
                 {
                     double Incoming = double.Parse(e.BytesReceived.ToString());
                     double Total = double.Parse(e.TotalBytesToReceive.ToString());
-                    double Percentage = Incoming / Total * 100;
+                    double Percentage = (0 < Total) ? Incoming / Total * 100 : 0;
                     prgDownloaded.Value = Percentage;
                     txtPercent.Text = string.Format("{0} %", Percentage.ToString("#,#"));
                 }

@@ -14,9 +14,9 @@ namespace CyleLio.Classes
         /// </summary>
         public static string SearchStudent(string strName)
         {
-            string strUrl = string.Format("{0}/atlantis_api/student/search_in_cylelio/?student_name={1}&api_key={2}", Host, Uri.EscapeUriString(strName), APIKey);
-            var hWebClient = new WebClient();
-            return hWebClient.DownloadString(strUrl);
+            string strUrl = string.Format("{0}/atlantis_api/student/search_in_cylelio/?student_name={1}&api_key={2}", Host, Uri.EscapeDataString(strName), APIKey);
+            using (var hWebClient = new WebClient())
+                return hWebClient.DownloadString(strUrl);
         }
 
         /// <summary>

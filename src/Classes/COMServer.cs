@@ -102,7 +102,7 @@ namespace CyleLio.Classes
                 nDataLength             = objData.Buffer[nParseIndex++]; //Max 255
                 // The frame is not complete yet; the bytes stay buffered until the next receive
                 // adds to them.
-                if(objData.Length < (ParseMinHeader + nDataLength))
+                if(objData.Length < (ParseMinHeader + nOptionCRC + nDataLength))
                     return true;
 
                 //Data
@@ -157,7 +157,7 @@ namespace CyleLio.Classes
                         Log.Write(string.Format("[COMServer::Parse] CMD::CardEnter. (Gate: {0}, TagID: {1})", nGateNumber, strTagID));
 
                         //Callback
-                        OnTagCallback(nGateNumber, strTagID, objData);
+                        OnTagCallbackMethod(nGateNumber, strTagID, objData);
                     }
                     else
                         Log.Write(string.Format("[COMServer::Parse] CMD::CardEnter parse failed. (DataLen: {0}, Data:{1})", nDataLength, (null == arrData) ? "" : arrData.ToString()));
@@ -206,7 +206,7 @@ namespace CyleLio.Classes
             int nRead   = 0;
             try
             {
-                nRead = hListen.Read(hContext.Buffer, hContext.Length, MaxBufferSize - hContext.Length);
+                nRead = hContext.SerialPort.Read(hContext.Buffer, hContext.Length, MaxBufferSize - hContext.Length);
                 if(0 == nRead)
                 {
                     Log.Write(string.Format("[COMServer::OnReceiveCallback] 0 bytes received. ({0})", nRead));
@@ -322,8 +322,8 @@ namespace CyleLio.Classes
                 
                 Log.Write(string.Format("[COMServer::Start] Opened. (Port: {0}, BaudRate:{1})", hSerialPort.PortName, hSerialPort.BaudRate));
 
-                // The settings and hListen are stored only after a successful open; before that
-                // OnReceiveCallback has no port to read from.
+                // The settings and hListen are stored only after a successful open;
+                // OnReceiveCallback reads through hContext, which is set before Open.
                 Port            = nPort;
                 BaudRate        = nBaudRate;
                 GateInterval    = nGateInterval;

@@ -36,7 +36,7 @@ namespace CyleLio.Classes
         private ManualResetEvent ThreadStopRequest = new ManualResetEvent(false);
         private ManualResetEvent ThreadStopped = new ManualResetEvent(true);
 
-        public Hashtable SocketHashTable = new Hashtable();
+        public Hashtable SocketHashTable = Hashtable.Synchronized(new Hashtable());
 
         public delegate Boolean OnTagCallbackDelegate(int nGateNumber, string strTagID, object objContext);
         public OnTagCallbackDelegate OnTagCallback { get; set; }
@@ -101,7 +101,7 @@ namespace CyleLio.Classes
 
                         Log.Write(string.Format("[TCPServer::Parse] CMD::CardEnter. (Gate: {0}, TagID: {1})", nGateNumber, strTagID));
 
-                        OnTagCallback(nGateNumber, strTagID, objData);
+                        OnTagCallbackMethod(nGateNumber, strTagID, objData);
                     }
                     else
                     {
@@ -294,10 +294,10 @@ namespace CyleLio.Classes
 
         private void StopListen()
         {
-            if (null != Listener)
+            Socket hListener = Interlocked.Exchange(ref Listener, null);
+            if (null != hListener)
             {
-                Listener.Close();
-                Listener = null;
+                hListener.Close();
             }
         }
 
@@ -334,6 +334,9 @@ namespace CyleLio.Classes
             StopListen();
 
             ThreadStopped.WaitOne();
+
+            foreach (Socket hSocket in new ArrayList(SocketHashTable.Keys))
+                RemoveSocket(hSocket);
 
             return true;
         }

@@ -15,8 +15,9 @@ namespace CyleLio.Classes
         {
             try
             {
-                WebClient wc = new WebClient();
-                byte[] bData = wc.DownloadData(strImageUrl);
+                byte[] bData;
+                using (WebClient wc = new WebClient())
+                    bData = wc.DownloadData(strImageUrl);
 
                 BitmapImage bitmapImage = new System.Windows.Media.Imaging.BitmapImage();
 

@@ -169,6 +169,23 @@ namespace CyleLio.Tests
                     Send(Frame(0x01, "1000000008"));
                     AssertNext(1, "1000000008");
                 }
+
+                // A non-card frame (one more header byte) missing its ETX waits for it; the card
+                // frame after it still parses.
+                var cmd = new byte[] { 0x02, 0x05, 0x00, 0x01, 0x07, 0x0D, 0x03 };
+                Send(cmd.Take(6).ToArray());
+                AssertNone();
+                Send(cmd.Skip(6).ToArray(), Frame(0x01, "1000000009"));
+                AssertNext(1, "1000000009");
+
+                // A card read with no callback set is passed over, not parsed again on the next read.
+                var callback = server.OnTagCallback;
+                server.OnTagCallback = null;
+                Send(Frame(0x01, "1000000010"));
+                Thread.Sleep(Quiet);
+                server.OnTagCallback = callback;
+                Send(Frame(0x01, "1000000011"));
+                AssertNext(1, "1000000011");
                 AssertNone();
             }
             finally
@@ -190,12 +207,6 @@ namespace CyleLio.Tests
 
             var seen = new BlockingCollection<(int, string)>();
             var server = new TCPServer();
-            server.OnTagCallback = (nGate, strTag, objContext) =>
-            {
-                seen.Add((nGate, strTag));
-                server.GateOpen(1 == nGate, objContext);
-                return true;
-            };
             Assert.True(server.Start(nPort));
 
             Task<bool> stop;
@@ -208,6 +219,15 @@ namespace CyleLio.Tests
                     // CMD is card-enter, but the gate number comes from data byte 0.
                     var f = GateTests.Frame(0x01, "0012345678");
                     f[3] = 2;
+                    // With no callback set the card is passed over and the client stays connected.
+                    client.GetStream().Write(f, 0, f.Length);
+                    Thread.Sleep(200);
+                    server.OnTagCallback = (nGate, strTag, objContext) =>
+                    {
+                        seen.Add((nGate, strTag));
+                        server.GateOpen(1 == nGate, objContext);
+                        return true;
+                    };
                     client.GetStream().Write(f, 0, f.Length);
 
                     Assert.True(seen.TryTake(out var hit, 5000), "no callback");
