@@ -172,8 +172,6 @@ namespace CyleLio
         {
             Button btnSeat = sender as Button;
 
-            string strCompass = (string)btnSeat.GetValue( Classes.Exprop.Compass );
-            string strStatus = (string)btnSeat.GetValue( Classes.Exprop.Status );
             string strSeatID = (string)btnSeat.GetValue( Classes.Exprop.SeatID );
 
 
@@ -208,7 +206,7 @@ namespace CyleLio
         {
             string strStatus = (string)btnTarget.GetValue( Classes.Exprop.Status );
 
-            if ( strStatus == "Empty" )
+            if ( strStatus == Classes.Exprop.Empty )
             {
                 return true;
             }
@@ -225,7 +223,7 @@ namespace CyleLio
         {
             string strStatus = (string)btnTarget.GetValue( Classes.Exprop.Status );
 
-            if ( strStatus == "Using" )
+            if ( strStatus == Classes.Exprop.Using )
             {
                 return true;
             }
@@ -242,8 +240,7 @@ namespace CyleLio
         {
             string strStatus = (string)btnTarget.GetValue( Classes.Exprop.Status );
 
-            // Must equal the exact literal that SetSeatStatus stores and matches.
-            if ( strStatus == "Unregisterd" )
+            if ( strStatus == Classes.Exprop.Unregisterd )
             {
                 return true;
             }
@@ -261,68 +258,67 @@ namespace CyleLio
             // The style comes from compass and status, 4 by 3 giving 12 combinations. Any other
             // compass or status throws ArgumentException before the button changes.
             string strCompass = (string)btnTarget.GetValue( Classes.Exprop.Compass );
-            string strCurState = (string)btnTarget.GetValue( Classes.Exprop.Status );
             Style pStyle = null;
 
-            if ( strCompass == "Bottom" )
+            if ( strCompass == Classes.Exprop.Bottom )
             {
-                if ( "Empty" == strStatus )
+                if ( Classes.Exprop.Empty == strStatus )
                 {
                     pStyle = GrayBottomStyle;
                 }
-                else if ( "Using" == strStatus )
+                else if ( Classes.Exprop.Using == strStatus )
                 {
                     pStyle = BlueBottomStyle;
                 }
-                else if ( "Unregisterd" == strStatus )
+                else if ( Classes.Exprop.Unregisterd == strStatus )
                 {
                     pStyle = WhiteBottomStyle;
                 }
             }
 
-            else if ( strCompass == "Left" )
+            else if ( strCompass == Classes.Exprop.Left )
             {
-                if ( "Empty" == strStatus )
+                if ( Classes.Exprop.Empty == strStatus )
                 {
                     pStyle = GrayLeftStyle;
                 }
-                else if ( "Using" == strStatus )
+                else if ( Classes.Exprop.Using == strStatus )
                 {
                     pStyle = BlueLeftStyle;
                 }
-                else if ( "Unregisterd" == strStatus )
+                else if ( Classes.Exprop.Unregisterd == strStatus )
                 {
                     pStyle = WhiteLeftStyle;
                 }
             }
 
-            else if ( strCompass == "Right" )
+            else if ( strCompass == Classes.Exprop.Right )
             {
-                if ( "Empty" == strStatus )
+                if ( Classes.Exprop.Empty == strStatus )
                 {
                     pStyle = GrayRightStyle;
                 }
-                else if ( "Using" == strStatus )
+                else if ( Classes.Exprop.Using == strStatus )
                 {
                     pStyle = BlueRightStyle;
                 }
-                else if ( "Unregisterd" == strStatus )
+                else if ( Classes.Exprop.Unregisterd == strStatus )
                 {
                     pStyle = WhiteRightStyle;
                 }
             }
 
-            else if ( strCompass == "Top" )
+            else if ( strCompass == Classes.Exprop.Top )
             {
-                if ( "Empty" == strStatus )
+                if ( Classes.Exprop.Empty == strStatus )
                 {
                     pStyle = GrayTopStyle;
                 }
-                else if ( "Using" == strStatus )
+                else if ( Classes.Exprop.Using == strStatus )
                 {
                     pStyle = BlueTopStyle;
                 }
-                else if ( "Unregisterd" == strStatus )
+                else if ( Classes.Exprop.Unregisterd == strStatus )
                 {
                     pStyle = WhiteTopStyle;
                 }
@@ -459,7 +455,7 @@ namespace CyleLio
                         // false, so the movement is still recorded. If is_enter is 1 and the card
                         // is read at gate 1, the entry is not written again but the gate still
                         // opens.
-                        bLastIsEnter = (1 == (int)SearchResult["is_enter"])? true: false;
+                        bLastIsEnter = (1 == (int)SearchResult["is_enter"]);
                         if ( bIsEnter == bLastIsEnter )
                             bLastInOut = true;
                     }
@@ -777,9 +773,9 @@ namespace CyleLio
                 {
                     // In this response is_enter and sms_send are parsed from strings. A missing or
                     // non-numeric value throws into the catch below.
-                    objStudent.Enter = (1 == int.Parse( (string)SearchResult["is_enter"] ))? true: false;
+                    objStudent.Enter = (1 == int.Parse( (string)SearchResult["is_enter"] ));
                     objStudent.SeatID = (string)SearchResult["seat_id"];
-                    objStudent.SMSSend = (1 == int.Parse( (string)SearchResult["sms_send"] ))? true: false;
+                    objStudent.SMSSend = (1 == int.Parse( (string)SearchResult["sms_send"] ));
                     objStudent.CardNumber = (string)SearchResult["card_number"];
                     objStudent.LastEnter = (string)SearchResult["last_enter"];
                     objStudent.LastLeave = (string)SearchResult["last_leave"];
@@ -930,7 +926,7 @@ namespace CyleLio
         {
             foreach ( Button btn in SeatButtonHash.Values )
             {
-                this.SetSeatStatus( btn, "Unregisterd" );
+                this.SetSeatStatus( btn, Classes.Exprop.Unregisterd );
             }
         }
 
@@ -970,21 +966,19 @@ namespace CyleLio
                     JsonValue Seat = SearchResult[nIndex];
 
                     string strSeatID = (string)Seat["seat_id"];
-                    bool bIsEnter = (1 == (int)Seat["is_enter"])? true: false;
+                    bool bIsEnter = (1 == (int)Seat["is_enter"]);
 
                     Button btn = this.GetSeatButtonBySeatID( strSeatID );
                     if ( null != btn )
                     {
                         if ( bIsEnter )
                         {
-                            this.SetSeatStatus( btn, "Using" );
+                            this.SetSeatStatus( btn, Classes.Exprop.Using );
                         }
                         else
                         {
-                            this.SetSeatStatus( btn, "Empty" );
+                            this.SetSeatStatus( btn, Classes.Exprop.Empty );
                         }
-
-                        string value = (string)btn.GetValue( Classes.Exprop.SeatID );
                     }
 
                     nIndex++;
