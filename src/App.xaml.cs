@@ -35,7 +35,6 @@ namespace CyleLio
 
         public double GetWindowsVersion()
         {
-            String isReleaseId = HKLM_GetString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName");
             String value = HKLM_GetString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentVersion");
             try
             {
@@ -201,13 +200,13 @@ namespace CyleLio
             string filename = "setup.exe";
 
             string localNamesetup = System.IO.Path.Combine(lappdata, stdir, filename);
-            string dirName3 = System.IO.Path.GetDirectoryName(localNamesetup);
+            string dirName = System.IO.Path.GetDirectoryName(localNamesetup);
 
-            DirectoryInfo dirinfo3 = new DirectoryInfo(dirName3);
-            if (dirinfo3.Exists == false)
+            DirectoryInfo dirInfo = new DirectoryInfo(dirName);
+            if (dirInfo.Exists == false)
             {
-                dirinfo3.Create();
-                dirinfo3 = new DirectoryInfo(dirName3);     // Refresh is not working. So create object again
+                dirInfo.Create();
+                dirInfo = new DirectoryInfo(dirName);     // Refresh is not working. So create object again
             }
 
             return localNamesetup;

@@ -44,8 +44,8 @@ namespace CyleLio
             this.Dispatcher.Invoke(new Action(
                 delegate
                 {
-                    double Incoming = double.Parse(e.BytesReceived.ToString());
-                    double Total = double.Parse(e.TotalBytesToReceive.ToString());
+                    double Incoming = e.BytesReceived;
+                    double Total = e.TotalBytesToReceive;
                     double Percentage = (0 < Total) ? Incoming / Total * 100 : 0;
                     prgDownloaded.Value = Percentage;
                     txtPercent.Text = string.Format("{0} %", Percentage.ToString("#,#"));

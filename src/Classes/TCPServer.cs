@@ -66,8 +66,8 @@ namespace CyleLio.Classes
                 {
                     throw new TCPServerException("Invalid protocol. (First char STX only.)", 100);
                 }
-                nCmd = (int)objData.Buffer[nPos++];
-                nLen = (int)objData.Buffer[nPos++];
+                nCmd = objData.Buffer[nPos++];
+                nLen = objData.Buffer[nPos++];
 
                 if (objData.Length < (ParseMinHeader + nLen))
                 {
@@ -150,7 +150,6 @@ namespace CyleLio.Classes
             }
             catch (Exception ex)
             {
-                client.RemoteEndPoint.ToString();
                 Log.Write(string.Format("[TCPServer::OnReceiveCallback] Parse failed. ({0})", ex.ToString()));
                 RemoveSocket(client);
                 return;
